@@ -1,0 +1,13 @@
+using System;
+
+namespace BraviVan.Launcher.Application;
+
+/// <summary>Bounded diagnostics without secret or identity material.</summary>
+public interface ILauncherLog
+{
+    /// <summary>Records an informational event.</summary>
+    void Information(string eventName, string message);
+
+    /// <summary>Records a failure with an optional safe exception type/message summary.</summary>
+    void Error(string eventName, string message, Exception? exception = null);
+}
