@@ -10,7 +10,7 @@ public sealed class GameDisplayModeService(IGameDisplayModeStore store)
     private readonly IGameDisplayModeStore _store = store;
 
     public GameDisplayMode GetEffectiveMode() =>
-        _store.Read() ?? GameDisplayMode.Window;
+        _store.Read() ?? GameDisplayMode.Windowed;
 
     public void Save(GameDisplayMode mode)
     {

@@ -28,10 +28,14 @@ public sealed class GameLaunchCoordinator(
         LauncherConfiguration configuration,
         CancellationToken cancellationToken = default)
     {
-        IDisposable ownership;
+        IDisposable? ownership;
         try
         {
-            ownership = await _operationLock.TryAcquireAsync(cancellationToken);
+            // Without a Distribution section the client's own folder is the installation root.
+            ownership = await _operationLock.TryAcquireAsync(
+                configuration.Distribution?.InstallationRoot ??
+                    Path.GetDirectoryName(configuration.ClientExecutable)!,
+                cancellationToken);
         }
         catch (OperationCanceledException)
         {
@@ -57,7 +61,7 @@ public sealed class GameLaunchCoordinator(
             // here while the mutex lives on in the session.
             using (ownership)
             {
-                mutex = _mutexFactory.TryCreate(GameRuntimeContract.SingleInstanceMutexName);
+                mutex = _mutexFactory.TryCreate(configuration.LauncherMutex);
                 if (mutex is null)
                 {
                     throw new GameLaunchException(
@@ -90,7 +94,7 @@ public sealed class GameLaunchCoordinator(
                     {
                         await WaitForMainWindowAsync(
                             process,
-                            TimeSpan.FromSeconds(5),
+                            configuration.StartupTimeout,
                             cancellationToken);
                     }
                 }
@@ -100,7 +104,13 @@ public sealed class GameLaunchCoordinator(
                     ownership.Dispose();
                     mutex.Dispose();
                     runtimeContract.Dispose();
-                    throw;
+                    // Only the caller's own cancellation stays a cancellation; the startup
+                    // timeout is a launch failure.
+                    if (cancellationToken.IsCancellationRequested)
+                        throw;
+                    throw new GameLaunchException(
+                        LaunchFailureKind.Timeout,
+                        "El cliente no publicó su ventana principal a tiempo.");
                 }
                 catch (Exception error)
                 {
@@ -108,13 +118,15 @@ public sealed class GameLaunchCoordinator(
                     ownership.Dispose();
                     mutex.Dispose();
                     runtimeContract.Dispose();
+                    if (error is GameLaunchException)
+                        throw;
                     throw new GameLaunchException(
-                        LaunchFailureKind.HandshakeRejected,
+                        LaunchFailureKind.ClientRejected,
                         "El cliente no inició con el contrato controlado.",
                         error);
                 }
 
-                _log.Information("client_started");
+                _log.Information("client_started", "El cliente publicó su inicio controlado.");
                 _log.Debug(
                     "client_start_execution",
                     "Security.Permissions",
@@ -157,8 +169,8 @@ public sealed class GameLaunchCoordinator(
     }
 
     /// <summary>
-    /// Polls every 25 ms until a main window appears, the process exits, or the 5-second timeout or
-    /// caller cancellation fires; both surface as OperationCanceledException.
+    /// Polls every 25 ms until a main window appears, the process exits, or the configured startup
+    /// timeout or caller cancellation fires; both surface as OperationCanceledException.
     /// </summary>
     private async Task WaitForMainWindowAsync(
         IGameProcess process,
@@ -176,7 +188,7 @@ public sealed class GameLaunchCoordinator(
             if (process.HasExited)
             {
                 throw new GameLaunchException(
-                    LaunchFailureKind.HandshakeRejected,
+                    LaunchFailureKind.EarlyExit,
                     "El cliente terminó antes de publicar su ventana principal.");
             }
 
@@ -190,7 +202,7 @@ public sealed class GameLaunchCoordinator(
                     StringComparison.OrdinalIgnoreCase))
                 {
                     throw new GameLaunchException(
-                        LaunchFailureKind.ProcessStartFailed,
+                        LaunchFailureKind.StartFailed,
                         "El cliente rechazó el inicio controlado.");
                 }
 

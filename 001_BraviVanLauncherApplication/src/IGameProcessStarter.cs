@@ -4,5 +4,5 @@ namespace BraviVan.Launcher.Application;
 public interface IGameProcessStarter
 {
     /// <summary>Creates a process in the resumed state; never returns a process that only launched a stub.</summary>
-    IGameProcess Start(string executable, string workingDirectory);
+    Task<IGameProcess> StartAsync(GameStartInfo startInfo, CancellationToken cancellationToken);
 }

@@ -6,5 +6,5 @@ namespace BraviVan.Launcher.Application;
 public interface INamedMutexFactory
 {
     /// <summary>Never waits and returns null when another live holder already owns the name.</summary>
-    IDisposable? Create(string name);
+    IDisposable? TryCreate(string name);
 }

@@ -1,5 +1,3 @@
-using BraviVan.Launcher.Domain.Launcher;
-
 namespace BraviVan.Launcher.Application;
 
 /// <summary>
@@ -17,6 +15,6 @@ public sealed record LauncherOpeningConfiguration(
 /// RetrievedAt records the fetch time, distinct from the settings' GeneratedAt.
 /// </summary>
 public sealed record LauncherOpeningConfigurationResult(
-    LauncherOpeningConfiguration Configuration,
+    LauncherOpeningConfiguration? Configuration,
     LauncherConfigurationFreshness Freshness,
     DateTimeOffset RetrievedAt);

@@ -13,5 +13,6 @@ public enum GameLanguage
 {
     English,
     Portuguese,
-    Spanish
+    Spanish,
+    Catalan
 }

@@ -12,5 +12,6 @@ public enum LaunchFailureKind
     EarlyExit,
     Timeout,
     StartFailed,
-    Cancelled
+    Cancelled,
+    SessionConflict
 }

@@ -25,15 +25,15 @@ public sealed class LauncherUpdatePreparer
         IProgress<DistributionProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        // Only launcher files marked AlwaysInstall take part; an empty set means there is no
+        // Only launcher files marked Managed take part; an empty set means there is no
         // launcher update to prepare.
         var files = authenticated.Manifest.Files.Where(static file =>
-            file.Policy == ReleaseFilePolicy.AlwaysInstall &&
+            file.Policy == ReleaseFilePolicy.Managed &&
             file.Target == ReleaseTarget.Launcher).ToArray();
         if (files.Length == 0) return null;
         var changed = new List<ReleaseFile>();
         progress?.Report(new DistributionProgress(
-            DistributionProgressPhase.ComparingLauncherFiles, null, 0, files.Length, 0, 0));
+            DistributionProgressPhase.CheckingLauncher, null, 0, files.Length, 0, 0));
         for (var index = 0; index < files.Length; index++)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -44,7 +44,7 @@ public sealed class LauncherUpdatePreparer
                     cancellationToken))
                 changed.Add(file);
             progress?.Report(new DistributionProgress(
-                DistributionProgressPhase.ComparingLauncherFiles, file.Path, index + 1, files.Length, 0, 0));
+                DistributionProgressPhase.CheckingLauncher, file.Path, index + 1, files.Length, 0, 0));
         }
 
         // An equal manifest must never rewrite the running helper or create a cleanup process.
@@ -76,13 +76,13 @@ public sealed class LauncherUpdatePreparer
             var materializeTotal = unchanged.Length + preservedPaths.Length;
             var materialized = 0;
             progress?.Report(new DistributionProgress(
-                DistributionProgressPhase.ReusingLauncherFiles, null, 0, materializeTotal, 0, 0));
+                DistributionProgressPhase.PreparingLauncher, null, 0, materializeTotal, 0, 0));
             foreach (var file in unchanged)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 CopyFile(_layout.LauncherCurrent, stage, file.Path);
                 progress?.Report(new DistributionProgress(
-                    DistributionProgressPhase.ReusingLauncherFiles, file.Path, ++materialized, materializeTotal, 0, 0));
+                    DistributionProgressPhase.PreparingLauncher, file.Path, ++materialized, materializeTotal, 0, 0));
             }
 
             // Durable user customisations must survive self-maintenance, even when absent from
@@ -92,7 +92,7 @@ public sealed class LauncherUpdatePreparer
                 cancellationToken.ThrowIfCancellationRequested();
                 CopyFile(_layout.LauncherCurrent, stage, path);
                 progress?.Report(new DistributionProgress(
-                    DistributionProgressPhase.ReusingLauncherFiles, path, ++materialized, materializeTotal, 0, 0));
+                    DistributionProgressPhase.PreparingLauncher, path, ++materialized, materializeTotal, 0, 0));
             }
 
             // Download into the transaction's download directory, then copy verified files into the stage.
@@ -101,7 +101,7 @@ public sealed class LauncherUpdatePreparer
             var completedBytes = 0L;
             var progressSync = new object();
             progress?.Report(new DistributionProgress(
-                DistributionProgressPhase.DownloadingLauncherFiles,
+                DistributionProgressPhase.DownloadingLauncher,
                 null, 0, changed.Count, 0, totalDownloadBytes));
             var options = new ParallelOptions
             {
@@ -137,7 +137,7 @@ public sealed class LauncherUpdatePreparer
                             completedBytes += currentFileBytes - reportedForFile;
                             reportedForFile = currentFileBytes;
                             progress?.Report(new DistributionProgress(
-                                DistributionProgressPhase.DownloadingLauncherFiles,
+                                DistributionProgressPhase.DownloadingLauncher,
                                 file.Path, completedFiles, changed.Count,
                                 completedBytes, totalDownloadBytes));
                         }
@@ -155,7 +155,7 @@ public sealed class LauncherUpdatePreparer
                     completedBytes += file.Size - reportedForFile;
                     completedFiles++;
                     progress?.Report(new DistributionProgress(
-                        DistributionProgressPhase.DownloadingLauncherFiles,
+                        DistributionProgressPhase.DownloadingLauncher,
                         file.Path, completedFiles, changed.Count,
                         completedBytes, totalDownloadBytes));
                 }
@@ -165,7 +165,7 @@ public sealed class LauncherUpdatePreparer
             var verifyTotal = files.Sum(static file => file.Size);
             long verifiedBytes = 0;
             progress?.Report(new DistributionProgress(
-                DistributionProgressPhase.VerifyingLauncherFiles, null, 0, files.Length, 0, verifyTotal));
+                DistributionProgressPhase.VerifyingLauncher, null, 0, files.Length, 0, verifyTotal));
             for (var index = 0; index < files.Length; index++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -180,7 +180,7 @@ public sealed class LauncherUpdatePreparer
                 }
                 verifiedBytes += file.Size;
                 progress?.Report(new DistributionProgress(
-                    DistributionProgressPhase.VerifyingLauncherFiles, file.Path,
+                    DistributionProgressPhase.VerifyingLauncher, file.Path,
                     index + 1, files.Length, verifiedBytes, verifyTotal));
             }
         }

@@ -31,6 +31,6 @@ public sealed record LauncherServerContent(
 /// </summary>
 public sealed record PublicLauncherContent(
     IReadOnlyList<LauncherNewsContent> News,
-    LauncherServerContent Server,
+    LauncherServerContent? Server,
     PublicContentFreshness Freshness,
     DateTimeOffset RetrievedAt);

@@ -24,13 +24,18 @@ public sealed class LocalFileLauncherLog : ILauncherLog
     public void Information(string eventName, string message) =>
         Write("information", eventName, message, null);
 
+    public void Debug(string eventName, string message,
+        IReadOnlyDictionary<string, string?>? additionalProperties = null) =>
+        Write("debug", eventName, message, null, additionalProperties);
+
     /// <summary>
     /// Only the exception type name is recorded, never its message or stack trace.
     /// </summary>
     public void Error(string eventName, string message, Exception? exception = null) =>
         Write("error", eventName, message, exception?.GetType().Name);
 
-    private void Write(string level, string eventName, string message, string? exceptionType)
+    private void Write(string level, string eventName, string message, string? exceptionType,
+        IReadOnlyDictionary<string, string?>? additionalProperties = null)
     {
         var line = JsonSerializer.Serialize(new
         {
@@ -38,7 +43,8 @@ public sealed class LocalFileLauncherLog : ILauncherLog
             Level = level,
             Event = eventName,
             Message = message,
-            ExceptionType = exceptionType
+            ExceptionType = exceptionType,
+            Properties = additionalProperties
         });
         // The lock keeps concurrent writes from interleaving within one instance; separate
         // instances or processes are not coordinated.

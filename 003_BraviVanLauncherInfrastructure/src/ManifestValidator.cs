@@ -57,7 +57,7 @@ internal static class ManifestValidator
             file.Path,
             manifest.Launch.Executable,
             StringComparison.OrdinalIgnoreCase ) );
-        if( executable?.Policy is not ReleaseFilePolicy.Managed || executable.Target is not ReleaseTarget.Bin16 )
+        if( executable?.Policy is not ReleaseFilePolicy.Managed || executable.Target is not ReleaseTarget.Client )
             throw new DistributionException( "El ejecutable permitido debe ser un archivo managed del manifest." );
     }
 

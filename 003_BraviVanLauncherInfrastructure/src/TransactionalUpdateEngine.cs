@@ -62,12 +62,12 @@ public sealed class TransactionalUpdateEngine
 		// Only updater-managed files that target the current client are compared, downloaded or
 		// swapped; every other manifest entry is ignored here.
 		ReleaseFile[] requested = manifest.Files
-			.Where(file => file.Policy == ReleaseFilePolicy.UpdaterManaged && file.Target == ReleaseTarget.LauncherCurrent)
+			.Where(file => file.Policy == ReleaseFilePolicy.Managed && file.Target == ReleaseTarget.Client)
 			.ToArray();
 		var changed = new List<ReleaseFile>();
 		int reused = 0;
 
-		progress?.Report(new DistributionProgress(DistributionProgressPhase.CheckingExisting, null, 0, requested.Length, 0, 0));
+		progress?.Report(new DistributionProgress(DistributionProgressPhase.CheckingClient, null, 0, requested.Length, 0, 0));
 		for (int index = 0; index < requested.Length; index++)
 		{
 			cancellationToken.ThrowIfCancellationRequested();
@@ -83,7 +83,7 @@ public sealed class TransactionalUpdateEngine
 			}
 
 			progress?.Report(new DistributionProgress(
-				DistributionProgressPhase.CheckingExisting,
+				DistributionProgressPhase.CheckingClient,
 				file.Path,
 				index + 1,
 				requested.Length,
@@ -123,7 +123,7 @@ public sealed class TransactionalUpdateEngine
 				}
 
 				progress?.Report(new DistributionProgress(
-					DistributionProgressPhase.CheckingExisting,
+					DistributionProgressPhase.CheckingClient,
 					file.Path,
 					index + 1,
 					requested.Length,
@@ -144,7 +144,7 @@ public sealed class TransactionalUpdateEngine
 			long downloadedBytes = 0;
 			long totalDownloadBytes = changed.Sum(file => file.Size);
 			progress?.Report(new DistributionProgress(
-				DistributionProgressPhase.Downloading,
+				DistributionProgressPhase.DownloadingClient,
 				null,
 				0,
 				changed.Count,
@@ -178,7 +178,7 @@ public sealed class TransactionalUpdateEngine
 							currentFileBytes =>
 							{
 								progress?.Report(new DistributionProgress(
-									DistributionProgressPhase.Downloading,
+									DistributionProgressPhase.DownloadingClient,
 									file.Path,
 									downloaded,
 									changed.Count,
@@ -198,7 +198,7 @@ public sealed class TransactionalUpdateEngine
 					downloaded++;
 					downloadedBytes += file.Size;
 					progress?.Report(new DistributionProgress(
-						DistributionProgressPhase.Downloading,
+						DistributionProgressPhase.DownloadingClient,
 						file.Path,
 						downloaded,
 						changed.Count,
@@ -264,7 +264,7 @@ public sealed class TransactionalUpdateEngine
 		// left unchanged by the failed release have no backup copy and are served from the client
 		// directory.
 		foreach (ReleaseFile file in rollbackManifest.Manifest.Files.Where(file =>
-			file.Policy == ReleaseFilePolicy.UpdaterManaged && file.Target == ReleaseTarget.LauncherCurrent))
+			file.Policy == ReleaseFilePolicy.Managed && file.Target == ReleaseTarget.Client))
 		{
 			string preservedPayload = SafePath.ResolveUnderRoot(source, file.Path);
 			bool preserved = File.Exists(preservedPayload);
@@ -289,7 +289,7 @@ public sealed class TransactionalUpdateEngine
 		// LocalDirectoryDownloader reads only the path part of them. Unescaping that path gives
 		// back the relative file path under the rollback copy.
 		ReleaseFile[] runtimeFiles = rollbackManifest.Manifest.Files
-			.Select(file => file.Policy == ReleaseFilePolicy.UpdaterManaged
+			.Select(file => file.Policy == ReleaseFilePolicy.Managed
 				? file with { ArtifactUrl = new Uri("https://rollback.local/" + file.Path.Replace('\\', '/').TrimStart('/')) }
 				: file)
 			.ToArray();
@@ -299,9 +299,9 @@ public sealed class TransactionalUpdateEngine
 
 		// A rollback must also restore the formal absence of files first introduced by the failed
 		// release. Ordinary files have been replaced by the transaction itself; only the exact
-		// launcherCurrent-managed file listed in the local rollback state is removed.
+		// client-managed file listed in the local rollback state is removed.
 		var rollbackManagedPaths = new HashSet<string>(rollbackManifest.Manifest.Files
-			.Where(file => file.Policy == ReleaseFilePolicy.UpdaterManaged && file.Target == ReleaseTarget.LauncherCurrent)
+			.Where(file => file.Policy == ReleaseFilePolicy.Managed && file.Target == ReleaseTarget.Client)
 			.Select(file => file.Path), StringComparer.OrdinalIgnoreCase);
 		// Files first added by the failed release are deleted unless the rollback release itself
 		// manages the same path, compared case-insensitively.
@@ -363,7 +363,7 @@ public sealed class TransactionalUpdateEngine
 		IProgress<DistributionProgress>? progress,
 		CancellationToken cancellationToken)
 	{
-		progress?.Report(new DistributionProgress(DistributionProgressPhase.Activating, null, 0, changed.Count, 0, 0));
+		progress?.Report(new DistributionProgress(DistributionProgressPhase.ActivatingClient, null, 0, changed.Count, 0, 0));
 		for (int index = 0; index < changed.Count; index++)
 		{
 			cancellationToken.ThrowIfCancellationRequested();
@@ -390,7 +390,7 @@ public sealed class TransactionalUpdateEngine
 			WriteJournal(journalPath, journal);
 			Directory.CreateDirectory(Path.GetDirectoryName(formal)!);
 			File.Move(incoming, formal, overwrite: true);
-			progress?.Report(new DistributionProgress(DistributionProgressPhase.Activating, file.Path, index + 1, changed.Count, 0, 0));
+			progress?.Report(new DistributionProgress(DistributionProgressPhase.ActivatingClient, file.Path, index + 1, changed.Count, 0, 0));
 		}
 
 		return await Task.FromResult(journal);

@@ -82,6 +82,7 @@ public sealed class WindowsRegistryGameLanguageStore : IGameLanguageStore
             "Eng" => GameLanguage.English,
             "Por" => GameLanguage.Portuguese,
             "Spn" => GameLanguage.Spanish,
+            "Cat" => GameLanguage.Catalan,
             _ => throw new InvalidDataException("LangSelection contiene un valor no reconocido.")
         };
     }
@@ -94,6 +95,7 @@ public sealed class WindowsRegistryGameLanguageStore : IGameLanguageStore
         GameLanguage.English => "Eng",
         GameLanguage.Portuguese => "Por",
         GameLanguage.Spanish => "Spn",
+        GameLanguage.Catalan => "Cat",
         _ => throw new ArgumentOutOfRangeException(nameof(language), language, "Idioma no reconocido.")
     };
 

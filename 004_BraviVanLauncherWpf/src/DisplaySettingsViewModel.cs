@@ -26,7 +26,8 @@ public sealed class DisplaySettingsViewModel : INotifyPropertyChanged
     [
         new(GameLanguage.Spanish, "Español"),
         new(GameLanguage.English, "Inglés"),
-        new(GameLanguage.Portuguese, "Portugués")
+        new(GameLanguage.Portuguese, "Portugués"),
+        new(GameLanguage.Catalan, "Català")
     ];
 
     public DisplaySettingsViewModel(
