@@ -33,7 +33,7 @@ public sealed class GameLaunchTests : IDisposable
     }
 
     [Fact]
-    public async Task LaunchIsRefusedWhileTheMutexOrTheLockIsHeld()
+    public async Task LaunchIsRefusedWhileHeldMissingOrNotStartable()
     {
         var configuration = Client("exit 0");
         using (new SystemNamedMutexFactory().TryCreate(configuration.LauncherMutex))
@@ -51,6 +51,10 @@ public sealed class GameLaunchTests : IDisposable
         var missing = await Assert.ThrowsAsync<GameLaunchException>(() =>
             Coordinator().LaunchAsync(configuration with { ClientExecutable = _temp.Combine("client", "none.sh") }));
         Assert.Equal(LaunchFailureKind.ClientMissing, missing.Kind);
+
+        File.SetUnixFileMode(configuration.ClientExecutable, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        var rejected = await Assert.ThrowsAsync<GameLaunchException>(() => Coordinator().LaunchAsync(configuration));
+        Assert.Equal(LaunchFailureKind.ClientRejected, rejected.Kind);
     }
 
     [Theory]
