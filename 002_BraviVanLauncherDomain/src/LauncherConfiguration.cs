@@ -10,8 +10,8 @@ public enum ClientBuild
 }
 
 /// <summary>
-/// Local launcher settings. Distribution and PublicApiBaseUrl are null when their sections are
-/// absent or blank.
+/// Local launcher settings. Distribution is null when its section is absent; PublicApiBaseUrl is
+/// null when its value is blank, and keeps its default when omitted.
 /// </summary>
 public sealed record LauncherConfiguration(
     string Channel,

@@ -21,7 +21,8 @@ public static class JsonLauncherConfigurationLoader
             new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
             ?? throw new LauncherConfigurationException("La configuración local está vacía.");
         var baseDirectory = Path.GetDirectoryName(fullPath)!;
-        var client = Path.IsPathFullyQualified(settings.ClientExecutable)
+        var client = string.IsNullOrWhiteSpace(settings.ClientExecutable) ||
+            Path.IsPathFullyQualified(settings.ClientExecutable)
             ? settings.ClientExecutable
             : Path.GetFullPath(settings.ClientExecutable, baseDirectory);
         // Distribution stays null when the section is absent. Both URLs must be absolute, or the

@@ -358,9 +358,11 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IDisposable
             if (result.Configuration is null)
             {
                 // After a failed fetch, a pending countdown message is kept. If play was allowed,
-                // or there is no schedule yet, play is locked.
+                // or there is no schedule yet, play is locked, and a kept open schedule is dropped
+                // so the gate loop stays closed until the next answer with a configuration.
                 if (_accessSchedule is null || IsPlayAllowed)
                 {
+                    _accessSchedule = null;
                     IsPlayAllowed = false;
                     PlayGateMessage = "No pudimos verificar la apertura oficial. JUGAR permanece deshabilitado.";
                 }

@@ -26,6 +26,8 @@ public sealed class InfrastructureTests : IDisposable
         Assert.Equal(_temp.Combine("root"), configuration.Distribution!.InstallationRoot);
         Assert.Equal((ClientBuild.Managed, TimeSpan.FromSeconds(15)), (configuration.ClientBuild, configuration.StartupTimeout));
         Assert.Throws<LauncherConfigurationException>(() => JsonLauncherConfigurationLoader.Load(_temp.Combine("none.json")));
+        File.WriteAllText(settings, """{"channel":"alpha","release":"r1","launcherMutex":"m"}""");
+        Assert.Throws<LauncherConfigurationException>(() => JsonLauncherConfigurationLoader.Load(settings));
     }
 
     [Fact]
