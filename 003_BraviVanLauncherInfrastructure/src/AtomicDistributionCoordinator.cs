@@ -113,8 +113,8 @@ public sealed class LauncherUpdatePreparer
                 var destination = SafePath.ResolveUnderRoot(stage, file.Path);
                 var download = SafePath.ResolveUnderRoot(downloads, file.Path);
                 Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
-                // A leftover partial file resumes from its current length; nothing here removes
-                // the downloads directory, so partial files stay beside the stage.
+                // A leftover partial file resumes from its current length; the downloads directory
+                // is removed once the stage is verified, and the whole transaction on failure.
                 var resume = File.Exists(download) ? new FileInfo(download).Length : 0L;
                 // Resuming from an offset at or past the expected size would request no bytes or
                 // append past the end, so such a file is deleted and fetched whole.
@@ -186,9 +186,10 @@ public sealed class LauncherUpdatePreparer
         }
         catch
         {
-            if (Directory.Exists(stage)) Directory.Delete(stage, true);
+            if (Directory.Exists(compileTransaction)) Directory.Delete(compileTransaction, true);
             throw;
         }
+        Directory.Delete(downloads, true);
         return new LauncherUpdatePlan(stage, _layout.Root);
     }
 
@@ -297,7 +298,8 @@ public sealed class ManifestCache
         var signature = SafePath.ResolveUnderRoot(
             _layout.State, "last-authentic-manifest.signature.json");
         // Both files are written to temporaries first and then moved over the old ones, so a crash
-        // mid-write leaves the earlier complete file instead of a truncated one.
+        // mid-write leaves the earlier complete file instead of a truncated one. A crash between
+        // the two moves leaves the new signature as a temporary, which Load moves into place.
         File.WriteAllBytes(manifest + ".tmp", authenticated.ExactBytes);
         File.WriteAllText(signature + ".tmp", System.Text.Json.JsonSerializer.Serialize(authenticated.Signature));
         File.Move(manifest + ".tmp", manifest, true);
@@ -309,6 +311,9 @@ public sealed class ManifestCache
         var manifest = SafePath.ResolveUnderRoot(_layout.State, "last-authentic-manifest.json");
         var signature = SafePath.ResolveUnderRoot(
             _layout.State, "last-authentic-manifest.signature.json");
+        // A signature temporary without a manifest temporary means the manifest was already moved.
+        if (File.Exists(signature + ".tmp") && !File.Exists(manifest + ".tmp"))
+            File.Move(signature + ".tmp", signature, true);
         if (!File.Exists(manifest) || !File.Exists(signature))
         {
             throw new DistributionException(

@@ -286,11 +286,11 @@ public sealed class TransactionalUpdateEngine
 			_operationLock,
 			_gameProbe);
 		// Updater-managed artifact URLs are rewritten to a placeholder host, and
-		// LocalDirectoryDownloader reads only the path part of them. Unescaping that path gives
-		// back the relative file path under the rollback copy.
+		// LocalDirectoryDownloader reads only the path part of them. The relative path is escaped
+		// whole, so unescaping that path gives it back under the rollback copy.
 		ReleaseFile[] runtimeFiles = rollbackManifest.Manifest.Files
 			.Select(file => file.Policy == ReleaseFilePolicy.Managed
-				? file with { ArtifactUrl = new Uri("https://rollback.local/" + file.Path.Replace('\\', '/').TrimStart('/')) }
+				? file with { ArtifactUrl = new Uri("https://rollback.local/" + Uri.EscapeDataString(file.Path.Replace('\\', '/').TrimStart('/'))) }
 				: file)
 			.ToArray();
 		ReleaseManifest synthetic = rollbackManifest.Manifest with { Files = runtimeFiles };
@@ -304,7 +304,10 @@ public sealed class TransactionalUpdateEngine
 			.Where(file => file.Policy == ReleaseFilePolicy.Managed && file.Target == ReleaseTarget.Client)
 			.Select(file => file.Path), StringComparer.OrdinalIgnoreCase);
 		// Files first added by the failed release are deleted unless the rollback release itself
-		// manages the same path, compared case-insensitively.
+		// manages the same path, compared case-insensitively. Like the transaction, they run under
+		// the global lock and only with no game running.
+		using IDisposable ownership = await _operationLock.AcquireAsync(_layout.Root, cancellationToken);
+		EnsureNoActiveGame();
 		foreach (string relativePath in rollbackState?.RemoveOnRollback ?? Array.Empty<string>())
 		{
 			if (rollbackManagedPaths.Contains(relativePath))

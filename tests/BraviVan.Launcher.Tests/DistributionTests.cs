@@ -60,6 +60,11 @@ public sealed class DistributionTests : IDisposable
         var offline = await Synchronize();
 
         Assert.Equal(("r1", 2), (offline.ReleaseId, offline.ReusedFiles));
+        // A save of r2 that stopped between moving the manifest and moving its signature.
+        var (manifest, signature) = _channel.Sign(_channel.Publish("r2", Release1));
+        File.WriteAllBytes(_temp.Combine("State", "last-authentic-manifest.json"), manifest);
+        File.WriteAllBytes(_temp.Combine("State", "last-authentic-manifest.signature.json.tmp"), signature);
+        Assert.Equal("r2", (await Synchronize()).ReleaseId);
     }
 
     [Fact]
@@ -84,6 +89,7 @@ public sealed class DistributionTests : IDisposable
         Assert.NotNull(plan);
         Assert.Equal(_temp.Path, plan.InstallationRoot);
         Assert.Equal("launcher v2", File.ReadAllText(Path.Combine(plan.StagedDirectory, "BraviVan.Launcher.Wpf.exe")));
+        Assert.Empty(Directory.GetDirectories(_temp.Combine("Staging"), "downloads", SearchOption.AllDirectories));
         Directory.CreateDirectory(_temp.Combine("Launcher"));
         Directory.Move(plan.StagedDirectory, _temp.Combine("Launcher", "current"));
         Assert.Null((await Synchronize()).LauncherUpdate);
@@ -92,19 +98,26 @@ public sealed class DistributionTests : IDisposable
     [Fact]
     public async Task RollbackRestoresTheKeptRelease()
     {
-        var release1 = _channel.Publish("r1", Release1);
+        var release1 = _channel.Publish("r1", new(Release1) { ["data/b#1.bin"] = "b v1" });
         await Synchronize();
-        _channel.Publish("r2", new() { ["bin/game.exe"] = "game v2", ["data/a.bin"] = "data v1", ["data/new.bin"] = "new" }, rollbackReleaseId: "r1");
+        _channel.Publish("r2", new() { ["bin/game.exe"] = "game v2", ["data/a.bin"] = "data v1", ["data/b#1.bin"] = "b v2", ["data/new.bin"] = "new" }, rollbackReleaseId: "r1");
         await Synchronize();
+        var game = new GameProbe();
         var engine = new TransactionalUpdateEngine(new InstallationLayout(_temp.Path),
             new HttpArtifactDownloader(new HttpClient(_channel.Handler)), new SystemDiskSpaceProbe(),
-            new LocalFileLauncherLog(_temp.Combine("Logs")));
+            new LocalFileLauncherLog(_temp.Combine("Logs")), gameProbe: game);
 
         var result = await engine.RollbackAsync(_channel.Authenticate(release1));
 
         Assert.True(result.RolledBack);
-        Assert.Equal(("game v1", "data v1"), (ClientFile("bin", "game.exe"), ClientFile("data", "a.bin")));
+        Assert.Equal(("game v1", "data v1", "b v1"), (ClientFile("bin", "game.exe"), ClientFile("data", "a.bin"), ClientFile("data", "b#1.bin")));
         Assert.False(File.Exists(_temp.Combine("Client", "current", "data", "new.bin")));
+
+        // With the client already at r1, a running game still keeps the rollback from deleting.
+        File.WriteAllText(_temp.Combine("Client", "current", "data", "new.bin"), "new");
+        game.Running = true;
+        await Assert.ThrowsAsync<DistributionException>(() => engine.RollbackAsync(_channel.Authenticate(release1)));
+        Assert.True(File.Exists(_temp.Combine("Client", "current", "data", "new.bin")));
     }
 
     [Theory]
@@ -153,4 +166,11 @@ public sealed class DistributionTests : IDisposable
     private Task<DistributionResult> Synchronize() => _channel.Service(_temp.Path).SynchronizeAsync();
 
     private string ClientFile(params string[] parts) => File.ReadAllText(_temp.Combine(["Client", "current", .. parts]));
+
+    private sealed class GameProbe : IGameProcessProbe
+    {
+        public bool Running { get; set; }
+
+        public bool IsAnyRunningUnder(string clientRoot) => Running;
+    }
 }
