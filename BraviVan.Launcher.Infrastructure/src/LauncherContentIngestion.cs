@@ -1,8 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.Sockets;
-using System.Text.Json;
-using BraviVan.Launcher.Application;
-
 namespace BraviVan.Launcher.Infrastructure;
 
 public sealed record LauncherNewsContent(

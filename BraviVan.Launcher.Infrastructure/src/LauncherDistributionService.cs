@@ -1,18 +1,13 @@
-using System.Collections.Concurrent;
 using BraviVan.Launcher.Application;
 using BraviVan.Launcher.Domain;
-using System.IO.Compression;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace BraviVan.Launcher.Infrastructure;
 
 public sealed class LauncherDistributionService
 {
-    private DistributionConfiguration configuration;
-    private HttpClient httpClient;
-    private ILauncherLog log;
+    private readonly DistributionConfiguration _configuration;
+    private readonly HttpClient _httpClient;
+    private readonly ILauncherLog _log;
 
     private readonly InstallationLayout _layout;
     private readonly IInstallationOperationLock _operationLock;
@@ -27,16 +22,16 @@ public sealed class LauncherDistributionService
         IGameProcessProbe? gameProbe = null,
         string channel = "alpha")
     {
-        this.configuration = configuration;
-        this.httpClient = httpClient;
-        this.log = log;
+        _configuration = configuration;
+        _httpClient = httpClient;
+        _log = log;
 
-        _layout = new InstallationLayout(this.configuration.InstallationRoot);
+        _layout = new InstallationLayout(_configuration.InstallationRoot);
         _operationLock = operationLock ?? new FileInstallationOperationLock();
         _gameProbe = gameProbe ?? new SystemGameProcessProbe();
         // Key ids match ordinally. A value that is not valid Base64 throws at construction.
         _authenticator = new EcdsaManifestAuthenticator(
-            this.configuration.PublicKeys.ToDictionary(
+            _configuration.PublicKeys.ToDictionary(
                 static pair => pair.Key,
                 static pair => Convert.FromBase64String(pair.Value),
                 StringComparer.Ordinal),
@@ -55,11 +50,11 @@ public sealed class LauncherDistributionService
         {
             // The limit passed is 1024 * 1024 = 1,048,576 bytes.
             byte[] manifestBytes = await ReadBoundedAsync(
-                configuration.ManifestUrl,
+                _configuration.ManifestUrl,
                 1024 * 1024,
                 cancellationToken);
             byte[] signatureBytes = await ReadBoundedAsync(
-                configuration.SignatureUrl,
+                _configuration.SignatureUrl,
                 1024 * 1024,
                 cancellationToken);
 
@@ -73,18 +68,18 @@ public sealed class LauncherDistributionService
         {
             // Only an unreachable channel falls back to the last authentic manifest; a manifest
             // that fails authentication is never replaced by the cached one.
-            log.Error("manifest_channel_unavailable", "El canal no respondió; se usa el último manifiesto auténtico.", error);
+            _log.Error("manifest_channel_unavailable", "El canal no respondió; se usa el último manifiesto auténtico.", error);
             manifest = cache.Load();
         }
 
         EnsureLauncherCompatibility(manifest.Manifest.MinimumLauncherVersion);
 
-        HttpArtifactDownloader downloader = new(httpClient);
+        HttpArtifactDownloader downloader = new(_httpClient);
         DistributionResult result = await new TransactionalUpdateEngine(
                 _layout,
                 downloader,
                 new SystemDiskSpaceProbe(),
-                log,
+                _log,
                 _operationLock,
                 _gameProbe)
             .ApplyAsync(manifest, progress, cancellationToken);
@@ -103,7 +98,7 @@ public sealed class LauncherDistributionService
         int maximumBytes,
         CancellationToken cancellationToken)
     {
-        using Stream stream = await httpClient.GetStreamAsync(url, cancellationToken);
+        using Stream stream = await _httpClient.GetStreamAsync(url, cancellationToken);
         using MemoryStream buffer = new();
         byte[] chunk = new byte[81_920];
         int read;

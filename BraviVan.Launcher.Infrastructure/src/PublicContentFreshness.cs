@@ -1,5 +1,3 @@
-using BraviVan.Launcher.Application;
-
 namespace BraviVan.Launcher.Infrastructure;
 
 /// <summary>

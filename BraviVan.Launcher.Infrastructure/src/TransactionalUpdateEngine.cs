@@ -1,4 +1,3 @@
-using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using BraviVan.Launcher.Application;
@@ -8,7 +7,7 @@ namespace BraviVan.Launcher.Infrastructure;
 
 public sealed class TransactionalUpdateEngine
 {
-    private readonly InstallationLayout _layout;
+	private readonly InstallationLayout _layout;
 	private readonly IArtifactDownloader _downloader;
 	private readonly IDiskSpaceProbe _diskSpace;
 	private readonly ILauncherLog _log;

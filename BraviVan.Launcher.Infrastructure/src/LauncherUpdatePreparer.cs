@@ -1,6 +1,4 @@
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using System.Runtime.InteropServices;
 using BraviVan.Launcher.Application;
 using BraviVan.Launcher.Domain;
 
@@ -52,10 +50,10 @@ public sealed class LauncherUpdatePreparer
 
         // The process id plus a fresh GUID give every preparation its own staging directory, so
         // concurrent or repeated runs never share partial files.
-        var compileTransaction = SafePath.ResolveUnderRoot(
+        var transactionDirectory = SafePath.ResolveUnderRoot(
             _layout.Staging, $"launcher-{authenticated.Manifest.ReleaseId}-{Environment.ProcessId}-{Guid.NewGuid():N}");
-        var downloads = SafePath.ResolveUnderRoot(compileTransaction, "downloads");
-        var stage = SafePath.ResolveUnderRoot(compileTransaction, "launcher");
+        var downloads = SafePath.ResolveUnderRoot(transactionDirectory, "downloads");
+        var stage = SafePath.ResolveUnderRoot(transactionDirectory, "launcher");
         if (Directory.Exists(stage)) Directory.Delete(stage, true);
         Directory.CreateDirectory(stage);
         try
@@ -186,7 +184,7 @@ public sealed class LauncherUpdatePreparer
         }
         catch
         {
-            if (Directory.Exists(compileTransaction)) Directory.Delete(compileTransaction, true);
+            if (Directory.Exists(transactionDirectory)) Directory.Delete(transactionDirectory, true);
             throw;
         }
         Directory.Delete(downloads, true);
