@@ -262,7 +262,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IDisposable
                     NewsItems.Add(new LauncherNewsItemViewModel(
                         item.Title,
                         item.Summary,
-                        $"{item.Category.ToUpperInvariant()} · {item.PublishedAt:dd MMM yyyy}".ToUpperInvariant(),
+                        $"{item.Category} · {item.PublishedAt:dd MMM yyyy}".ToUpperInvariant(),
                         item.ImageUrl,
                         item.Url));
             }
@@ -496,7 +496,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged, IDisposable
     {
         (var status, var brush) = presentation switch
         {
-            ServerPresentation.Online => ("SERVIDOR ONLINE", (Brush)Brushes.LimeGreen),
+            ServerPresentation.Online => ("SERVIDOR ONLINE", Brushes.LimeGreen),
             ServerPresentation.Intermittent => ("SERVIDOR INTERMITENTE", Brushes.Gold),
             ServerPresentation.Down => ("SERVIDOR OFFLINE", Brushes.Red),
             _ => ("ESTADO NO DISPONIBLE", Brushes.Gray)
