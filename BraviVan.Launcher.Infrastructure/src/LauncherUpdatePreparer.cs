@@ -159,7 +159,7 @@ public sealed class LauncherUpdatePreparer
                 }
             });
 
-            // Verify the complete prepared tree before the detached process can touch /current.
+            // Verify the complete prepared tree before the detached process can touch Launcher/current.
             var verifyTotal = files.Sum(static file => file.Size);
             long verifiedBytes = 0;
             progress?.Report(new DistributionProgress(
@@ -225,7 +225,7 @@ public static class MaintenanceHelperStager
     /// </summary>
     public static string Stage(string sourceDirectory, string installationRoot)
     {
-        // The helper is inside /current/launcher, which must be replaceable, so an isolated
+        // The helper is inside Launcher/current, which must be replaceable, so an isolated
         // copy is created in staging.
         var layout = new InstallationLayout(installationRoot);
         var directory = SafePath.ResolveUnderRoot(

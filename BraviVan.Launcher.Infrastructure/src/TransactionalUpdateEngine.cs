@@ -296,7 +296,7 @@ public sealed class TransactionalUpdateEngine
 		var syntheticAuthenticated = rollbackManifest with { Manifest = synthetic };
 		DistributionResult result = await engine.ApplyAsync(syntheticAuthenticated, cancellationToken: cancellationToken);
 
-		// A rollback must also restore the formal absence of files first introduced by the failed
+		// A rollback must also restore the absence of files first introduced by the failed
 		// release. Ordinary files have been replaced by the transaction itself; only the exact
 		// client-managed file listed in the local rollback state is removed.
 		var rollbackManagedPaths = new HashSet<string>(rollbackManifest.Manifest.Files
@@ -311,7 +311,7 @@ public sealed class TransactionalUpdateEngine
 		{
 			if (rollbackManagedPaths.Contains(relativePath))
 			{
-				// The transaction re-established this exact formal path from the rollback payload.
+				// The transaction re-established this exact installed path from the rollback payload.
 				continue;
 			}
 
@@ -370,14 +370,14 @@ public sealed class TransactionalUpdateEngine
 		{
 			cancellationToken.ThrowIfCancellationRequested();
 			ReleaseFile file = changed[index];
-			string formal = SafePath.ResolveUnderRoot(_layout.ClientCurrent, file.Path);
+			string installed = SafePath.ResolveUnderRoot(_layout.ClientCurrent, file.Path);
 			string incoming = SafePath.ResolveUnderRoot(payload, file.Path);
 			string previousBackup = SafePath.ResolveUnderRoot(backup, file.Path);
-			bool existed = File.Exists(formal);
+			bool existed = File.Exists(installed);
 			if (existed)
 			{
 				Directory.CreateDirectory(Path.GetDirectoryName(previousBackup)!);
-				File.Copy(formal, previousBackup, overwrite: true);
+				File.Copy(installed, previousBackup, overwrite: true);
 			}
 
 			// The entry is journaled only after the backup copy exists and before the move, so
@@ -390,8 +390,8 @@ public sealed class TransactionalUpdateEngine
 				Entries = journal.Entries.Concat([new JournalEntry(file.Path, existed)]).ToArray()
 			};
 			WriteJournal(journalPath, journal);
-			Directory.CreateDirectory(Path.GetDirectoryName(formal)!);
-			File.Move(incoming, formal, overwrite: true);
+			Directory.CreateDirectory(Path.GetDirectoryName(installed)!);
+			File.Move(incoming, installed, overwrite: true);
 			progress?.Report(new DistributionProgress(DistributionProgressPhase.ActivatingClient, file.Path, index + 1, changed.Count, 0, 0));
 		}
 
@@ -416,16 +416,16 @@ public sealed class TransactionalUpdateEngine
 		// recovery.
 		foreach (JournalEntry entry in journal.Entries.Reverse())
 		{
-			string formal = SafePath.ResolveUnderRoot(_layout.ClientCurrent, entry.Path);
+			string installed = SafePath.ResolveUnderRoot(_layout.ClientCurrent, entry.Path);
 			if (entry.Existed)
 			{
 				string previous = SafePath.ResolveUnderRoot(backup, entry.Path);
-				Directory.CreateDirectory(Path.GetDirectoryName(formal)!);
-				File.Copy(previous, formal, overwrite: true);
+				Directory.CreateDirectory(Path.GetDirectoryName(installed)!);
+				File.Copy(previous, installed, overwrite: true);
 			}
-			else if (File.Exists(formal))
+			else if (File.Exists(installed))
 			{
-				File.Delete(formal);
+				File.Delete(installed);
 			}
 		}
 
